@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class DefaultWidget : MonoBehaviour
+{
+	void Start()
+	{
+		UICamera.selectedObject = this.gameObject;
+	}
+}
