@@ -1,0 +1,7 @@
+public class OutOfDateWindow : UnityEngine.MonoBehaviour
+{
+  public void Show()
+  {
+    WindowEffects.FadeIn(gameObject);
+  }
+}
