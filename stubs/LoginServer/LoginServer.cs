@@ -30,25 +30,24 @@ public static class LoginServer
         {
             while (listener.IsListening)
             {
-                HttpListenerContext context;
                 try
                 {
-                    context = listener.GetContext();
+                    HttpListenerContext context = listener.GetContext();
+                    string path = context.Request.Url.AbsolutePath.Substring(1);
+                    string form = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    byte[] answer = path.StartsWith("download/")
+                        ? Download(content, path.Substring("download/".Length))
+                        : Encoding.UTF8.GetBytes(Answer(content, path, HttpUtility.ParseQueryString(form), username, password, apiVersion).ToJsonString());
+                    if (answer == null)
+                        context.Response.StatusCode = 404;
+                    else
+                        context.Response.OutputStream.Write(answer);
+                    context.Response.Close();
                 }
                 catch (HttpListenerException)
                 {
-                    return;
+                    // closed, or the launcher hung up
                 }
-                string path = context.Request.Url.AbsolutePath.Substring(1);
-                string form = new StreamReader(context.Request.InputStream).ReadToEnd();
-                byte[] answer = path.StartsWith("download/")
-                    ? Download(content, path.Substring("download/".Length))
-                    : Encoding.UTF8.GetBytes(Answer(content, path, HttpUtility.ParseQueryString(form), username, password, apiVersion).ToJsonString());
-                if (answer == null)
-                    context.Response.StatusCode = 404;
-                else
-                    context.Response.OutputStream.Write(answer);
-                context.Response.Close();
             }
         });
         thread.IsBackground = true;
