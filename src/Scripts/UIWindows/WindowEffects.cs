@@ -1,6 +1,6 @@
 public class WindowEffects : UnityEngine.MonoBehaviour
 {
-  public static float fadeTime = 0.25f;
+  private const float fadeTime = 0.25f;
 
   private float targetAlpha;
   private System.Action onDone;
