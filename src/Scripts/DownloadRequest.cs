@@ -67,7 +67,7 @@ public class DownloadRequest
 
                     while (handler != null)
                     {
-                        len = incomingStream.Read(responseBuffer, 0, 65536);
+                        len = incomingStream.Read(responseBuffer, 0, responseBuffer.Length);
                         if (len == 0)
                             break;
                         cryptoStream.Write(responseBuffer, 0, len);
@@ -85,7 +85,7 @@ public class DownloadRequest
                 else
                 {
                     byte[] iv = new byte[16];
-                    if (incomingStream.Read(iv, 0, 16) != 16)
+                    if (incomingStream.Read(iv, 0, iv.Length) != iv.Length)
                         throw new IOException("Missing encryption IV");
 
                     Aes aes = Aes.Create();
@@ -93,7 +93,7 @@ public class DownloadRequest
 
                     while (handler != null)
                     {
-                        len = incomingStream.Read(responseBuffer, 0, 65536);
+                        len = incomingStream.Read(responseBuffer, 0, responseBuffer.Length);
                         if (len == 0)
                             break;
                         cryptoStream.Write(responseBuffer, 0, len);
