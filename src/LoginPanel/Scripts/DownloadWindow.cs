@@ -597,7 +597,7 @@ public class DownloadWindow : MonoBehaviour {
 					} else {
 						//logged in but something failed
 						stage = DownloadStage.CheckForUpdateError;
-						error = (string)response["message"];
+						error = response["message"];
 					}
 				} catch (Exception e) {
 					Debug.Log(e.ToString());
@@ -686,15 +686,15 @@ public class DownloadWindow : MonoBehaviour {
 			case DownloadStage.Downloading: {
 				progress.text = "Checking for updates...\n" +
 				"Updates found.\n" + "\n" +
-				"Downloading " + ((double)total/1048576.0).ToString("F1") + "MB/" +
-				((double)totalSize/1048576.0).ToString("F1") + "MB (" + (total*100/totalSize).ToString() + "%)";
+				"Downloading " + (total/1048576.0).ToString("F1") + "MB/" +
+				(totalSize/1048576.0).ToString("F1") + "MB (" + (total*100/totalSize).ToString() + "%)";
 				break;
 			}
 			case DownloadStage.DownloadError: {
 				progress.text = "Checking for updates...\n" +
 				"Updates found.\n" + "\n" +
-				"Downloading " + ((double)total/1048576.0).ToString("F1") + "MB/" +
-				((double)totalSize/1048576.0).ToString("F1") + "MB (" + (total*100/totalSize).ToString() + "%)\n" + "\n" +
+				"Downloading " + (total/1048576.0).ToString("F1") + "MB/" +
+				(totalSize/1048576.0).ToString("F1") + "MB (" + (total*100/totalSize).ToString() + "%)\n" + "\n" +
 				"[ffdaa9]" + "Error: " + error;
 				repair.gameObject.SetActive(true);
 				break;
@@ -702,15 +702,15 @@ public class DownloadWindow : MonoBehaviour {
 			case DownloadStage.Unlocking: {
 				progress.text = "Checking for updates...\n" +
 				"Updates found.\n" + "\n" +
-				"Decrypting " + ((double)total/1048576.0).ToString("F1") + "MB/" +
-				((double)unlockSize/1048576.0).ToString("F1") + "MB (" + (total*100/unlockSize).ToString() + "%)";
+				"Decrypting " + (total/1048576.0).ToString("F1") + "MB/" +
+				(unlockSize/1048576.0).ToString("F1") + "MB (" + (total*100/unlockSize).ToString() + "%)";
 				break;
 			}
 			case DownloadStage.UnlockError: {
 				progress.text = "Checking for updates...\n" +
 				"Updates found.\n" + "\n" +
-				"Decrypting " + ((double)total/1048576.0).ToString("F1") + "MB/" +
-				((double)unlockSize/1048576.0).ToString("F1") + "MB (" + (total*100/unlockSize).ToString() + "%)\n" + "\n" +
+				"Decrypting " + (total/1048576.0).ToString("F1") + "MB/" +
+				(unlockSize/1048576.0).ToString("F1") + "MB (" + (total*100/unlockSize).ToString() + "%)\n" + "\n" +
 				"[ffdaa9]" + "Error: " + error;
 				repair.gameObject.SetActive(true);
 				break;
@@ -718,8 +718,8 @@ public class DownloadWindow : MonoBehaviour {
 			case DownloadStage.Preloaded: {
 				progress.text = "Checking for updates...\n" +
 				"Updates found.\n" + "\n" +
-				"Downloading " + ((double)total/1048576.0).ToString("F1") + "MB/" +
-				((double)totalSize/1048576.0).ToString("F1") + "MB (" + (total*100/totalSize).ToString() + "%)\n" + "\n" +
+				"Downloading " + (total/1048576.0).ToString("F1") + "MB/" +
+				(totalSize/1048576.0).ToString("F1") + "MB (" + (total*100/totalSize).ToString() + "%)\n" + "\n" +
 				"Preload complete.\n" +
 				"Waiting for release...";
 				repair.gameObject.SetActive(true);
@@ -728,8 +728,8 @@ public class DownloadWindow : MonoBehaviour {
 			case DownloadStage.Complete: {
 				progress.text = "Checking for updates...\n" +
 				"Updates found.\n" + "\n" +
-				"Downloading " + ((double)total/1048576.0).ToString("F1") + "MB/" +
-				((double)totalSize/1048576.0).ToString("F1") + "MB (" + (total*100/totalSize).ToString() + "%)\n" + "\n" +
+				"Downloading " + (total/1048576.0).ToString("F1") + "MB/" +
+				(totalSize/1048576.0).ToString("F1") + "MB (" + (total*100/totalSize).ToString() + "%)\n" + "\n" +
 				"Download complete.\n" +
 				"Ready to play.";
 				repair.gameObject.SetActive(true);
@@ -738,8 +738,8 @@ public class DownloadWindow : MonoBehaviour {
 			case DownloadStage.Unlocked: {
 				progress.text = "Checking for updates...\n" +
 				"Updates found.\n" + "\n" +
-				"Decrypting " + ((double)total/1048576.0).ToString("F1") + "MB/" +
-				((double)unlockSize/1048576.0).ToString("F1") + "MB (" + (total*100/unlockSize).ToString() + "%)\n" + "\n" +
+				"Decrypting " + (total/1048576.0).ToString("F1") + "MB/" +
+				(unlockSize/1048576.0).ToString("F1") + "MB (" + (total*100/unlockSize).ToString() + "%)\n" + "\n" +
 				"Decryption complete.\n" +
 				"Ready to play.";
 				repair.gameObject.SetActive(true);

@@ -30,7 +30,7 @@ public class LoginProcessingWindow : MonoBehaviour {
 			} else {
 				WindowEffects.FadeOut(gameObject, delegate {
 					try{
-						accessDenied.Show((string)response["message"]);
+						accessDenied.Show(response["message"]);
 					} catch (System.Exception) {
 						accessDenied.Show("Access denied.");
 					}
