@@ -293,9 +293,7 @@ public class DownloadWindow : MonoBehaviour {
 				downloads.Remove(fileIndex);
 				if (ok) {
 					try {
-						int expectedLength = info.length;
-						string expectedHash = info.hash;
-						if (data.Length != expectedLength) {
+						if (data.Length != info.length) {
 							//incorrect patch file size
 							downloadedSize += progress;
 							stage = DownloadStage.UnlockError;
@@ -306,7 +304,7 @@ public class DownloadWindow : MonoBehaviour {
 							for (int i = 0; i < hash.Length; i++) {
 								hashString.Append(hash[i].ToString("X2"));
 							}
-							if (hashString.ToString().ToLower() != expectedHash.ToLower()) {
+							if (hashString.ToString().ToLower() != info.hash.ToLower()) {
 								//incorrect patch file hash
 								downloadedSize += progress;
 								stage = DownloadStage.UnlockError;
